@@ -37,5 +37,5 @@ public class DesignTimeDbContextFactory : IDesignTimeDbContextFactory<DatabaseCo
         return new DatabaseContext(optionsBuilder.Options);
     }
 
-    private static readonly MySqlServerVersion ServerVersion = new(new Version(8, 0, 36));
+    internal static readonly MySqlServerVersion ServerVersion = new(new Version(8, 0, 36));
 }

@@ -36,7 +36,7 @@ namespace VelnoFen.Worker.Entities.Models
         public string EventType { get; set; }
 
         [Column("description", TypeName = "VARCHAR(1000)")]
-        public string Description { get; set; }
+        public string? Description { get; set; }
 
         /// <summary>
         /// An enum property over a VARCHAR column; the snapshot records it as a required string, so
@@ -49,28 +49,28 @@ namespace VelnoFen.Worker.Entities.Models
         public string Provider { get; set; }
 
         [Column("local_file_path", TypeName = "VARCHAR(1000)")]
-        public string LocalFilePath { get; set; }
+        public string? LocalFilePath { get; set; }
 
         [Column("provider_namespace", TypeName = "VARCHAR(1000)")]
-        public string ProviderNamespace { get; set; }
+        public string? ProviderNamespace { get; set; }
 
         [Column("provider_template_sid", TypeName = "VARCHAR(1000)")]
-        public string ProviderTemplateSid { get; set; }
+        public string? ProviderTemplateSid { get; set; }
 
         [Column("subject", TypeName = "TEXT")]
-        public string Subject { get; set; }
+        public string? Subject { get; set; }
 
         [Column("body", TypeName = "TEXT")]
-        public string Body { get; set; }
+        public string? Body { get; set; }
 
         [Column("variables", TypeName = "TEXT"), Comment("List of comma (,) or semicolon (;) separated variables to be replaced in template")]
-        public string Variables { get; set; }
+        public string? Variables { get; set; }
 
         [Column("html_preview", TypeName = "TEXT")]
-        public string HtmlPreview { get; set; }
+        public string? HtmlPreview { get; set; }
 
         [Column("jsreport_template_id", TypeName = "VARCHAR(100)"), Comment("When set, the email body is rendered by jsreport using this template instead of the body column")]
-        public string JsReportTemplateId { get; set; }
+        public string? JsReportTemplateId { get; set; }
 
         [Column("jsreport_template_version", TypeName = "INT"), Comment("Optional jsreport template version to pin; the latest version is used when null")]
         public int? JsReportTemplateVersion { get; set; }
