@@ -13,7 +13,7 @@ namespace VelnoFen.Worker.Tests;
 
 public class JobTests
 {
-    private static object Request(string eventType, string to, object variables, object? extra = null)
+    internal static object Request(string eventType, string to, object variables, object? extra = null)
     {
         var request = JObject.FromObject(new { EventType = eventType, Channel = "Email", Recipients = new { ToRecipients = new[] { to } }, Variables = variables });
         if (extra is not null)
