@@ -174,6 +174,20 @@ public class RuleTests
     }
 
     [Fact]
+    public void Whatsapp_number_rejected_by_the_gateway_requeues_the_message_after_the_others_are_sent()
+    {
+        var worker = new TestWorker();
+        worker.Gateway.Respond = (request, _) => Task.FromResult(new HttpResponseMessage(
+            request.Content!.ReadAsStringAsync().Result.Contains("\"to\":\"\"") ? HttpStatusCode.BadRequest : HttpStatusCode.Accepted));
+        var template = worker.AddTemplate(NotificationChannel.Whatsapp, "dialog360", t => { t.ProviderNamespace = "ns"; t.ProviderTemplateSid = "x"; });
+
+        var message = worker.Handle(new { TemplateId = template.Id, Recipients = new { ToRecipients = new[] { "no number", "+49-151" } } });
+
+        Assert.Equal(TimeSpan.FromSeconds(4), message.RequeuedAfter);
+        Assert.Equal(["", "49151"], worker.Gateway.Bodies.Select(b => (string)JObject.Parse(b)["data"]!["to"]!).Order());
+    }
+
+    [Fact]
     public void Push_apns_payload_marks_the_image_as_mutable_content_and_keeps_IsActionable_a_bool()
     {
         var worker = new TestWorker();
