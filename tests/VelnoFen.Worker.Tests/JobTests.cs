@@ -13,13 +13,8 @@ namespace VelnoFen.Worker.Tests;
 
 public class JobTests
 {
-    internal static object Request(string eventType, string to, object variables, object? extra = null)
-    {
-        var request = JObject.FromObject(new { EventType = eventType, Channel = "Email", Recipients = new { ToRecipients = new[] { to } }, Variables = variables });
-        if (extra is not null)
-            request.Merge(JObject.FromObject(extra));
-        return request;
-    }
+    internal static object Request(string eventType, string to, object variables, object? extra = null) =>
+        TestWorker.Request(new { EventType = eventType, Channel = "Email", Recipients = new { ToRecipients = new[] { to } }, Variables = variables }, extra);
 
     [Fact]
     public void Email_with_inline_body_is_sent_by_event_type_channel_and_version()

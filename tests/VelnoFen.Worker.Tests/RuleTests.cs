@@ -13,13 +13,8 @@ namespace VelnoFen.Worker.Tests;
 
 public class RuleTests
 {
-    private static object ById(NotificationTemplatesDbo template, object? extra = null)
-    {
-        var request = JObject.FromObject(new { TemplateId = template.Id, Recipients = new { ToRecipients = new[] { "a@x.test" } } });
-        if (extra is not null)
-            request.Merge(JObject.FromObject(extra));
-        return request;
-    }
+    private static object ById(NotificationTemplatesDbo template, object? extra = null) =>
+        TestWorker.Request(new { TemplateId = template.Id, Recipients = new { ToRecipients = new[] { "a@x.test" } } }, extra);
 
     private static Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> Status(HttpStatusCode code, string body = "") =>
         (_, _) => Task.FromResult(new HttpResponseMessage(code) { Content = new StringContent(body) });

@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MySqlConnector;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using NsqSharp;
 using VelnoFen.Worker.Attachments.Interfaces;
 using VelnoFen.Worker.Contracts;
@@ -103,6 +104,15 @@ public class TestWorker : INsqDlqPublisher
     }
 
     public T Get<T>() where T : notnull => Host.Services.GetRequiredService<T>();
+
+    /// <summary>A request built from an anonymous object, with the fields of extra merged in.</summary>
+    public static JObject Request(object request, object? extra = null)
+    {
+        var merged = JObject.FromObject(request);
+        if (extra is not null)
+            merged.Merge(JObject.FromObject(extra));
+        return merged;
+    }
 
     public FakeMessage Handle(object request, int attempts = 1)
     {
