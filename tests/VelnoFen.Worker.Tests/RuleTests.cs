@@ -172,8 +172,8 @@ public class RuleTests
     public void Whatsapp_number_rejected_by_the_gateway_requeues_the_message_after_the_others_are_sent()
     {
         var worker = new TestWorker();
-        worker.Gateway.Respond = (request, _) => Task.FromResult(new HttpResponseMessage(
-            request.Content!.ReadAsStringAsync().Result.Contains("\"to\":\"\"") ? HttpStatusCode.BadRequest : HttpStatusCode.Accepted));
+        worker.Gateway.Respond = async (request, ct) => new HttpResponseMessage(
+            (await request.Content!.ReadAsStringAsync(ct)).Contains("\"to\":\"\"") ? HttpStatusCode.BadRequest : HttpStatusCode.Accepted);
         var template = worker.AddTemplate(NotificationChannel.Whatsapp, "dialog360", t => { t.ProviderNamespace = "ns"; t.ProviderTemplateSid = "x"; });
 
         var message = worker.Handle(new { TemplateId = template.Id, Recipients = new { ToRecipients = new[] { "no number", "+49-151" } } });
