@@ -66,7 +66,7 @@ namespace VelnoFen.Worker.Messaging
             }
             catch (Exception ex)
             {
-                _logger.Error($"Dispatch failed for message ID {message.Id} at attempt {message.Attempts} and exception: {ex.Message}", ex);
+                _logger.Error(ex, $"Dispatch failed for message ID {message.Id} at attempt {message.Attempts} and exception: {ex.Message}");
 
                 // Attempts counts deliveries including this one, so with MaxAttempts of 3 the
                 // third failed delivery is dead-lettered instead of requeued.
@@ -101,13 +101,13 @@ namespace VelnoFen.Worker.Messaging
             }
             catch (Exception ex)
             {
-                _logger.Fatal($"Unexpected error occurred: {ex.Message}", ex);
+                _logger.Fatal(ex, $"Unexpected error occurred: {ex.Message}");
             }
         }
 
         /// <summary>
         /// Finishes the message only after the dead-letter publish succeeds; if publishing throws,
-        /// the error is only logged and the message is neither finished nor requeued here.
+        /// the error is logged and the message is requeued with backoff, so that it is not lost.
         /// </summary>
         private void SendToDlqAndFinish(IMessage message, string raw, Exception? ex = null)
         {
@@ -134,7 +134,8 @@ namespace VelnoFen.Worker.Messaging
             }
             catch (Exception exc)
             {
-                _logger.Fatal($"Unexpected error occurred: {exc.Message}", exc);
+                _logger.Fatal(exc, $"Unexpected error occurred: {exc.Message}");
+                message.Requeue(NsqEventRetryPolicy.ExponentialBackoff(message.Attempts + 1, _options.Dlq.BaseBackoffSeconds, _options.Dlq.MaxBackoffSeconds));
             }
         }
     }

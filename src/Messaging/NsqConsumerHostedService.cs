@@ -49,10 +49,10 @@ namespace VelnoFen.Worker.Messaging
             catch (Exception ex)
             {
 
-                // Startup errors are logged and swallowed, so the host keeps running without
-                // consuming.
-                _logger.Fatal($"Unexpected error occurred in hosted service: {ex.Message}", ex);
-                return Task.CompletedTask;
+                // Startup errors are logged and rethrown, so the host fails to start instead of
+                // running without consuming.
+                _logger.Fatal(ex, $"Unexpected error occurred in hosted service: {ex.Message}");
+                throw;
             }
         }
 

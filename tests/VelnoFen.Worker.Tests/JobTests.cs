@@ -193,6 +193,11 @@ public class JobTests
         Assert.Equal("Template not found", letter.ErrorMessage);
         Assert.Equal("notification-requested", letter.SourceTopic);
         Assert.Contains("\"TemplateId\":-1", letter.OriginalBody);
+
+        worker.DlqUnreachable = true;
+        var unpublished = worker.Handle(new { TemplateId = -1, Recipients = new { ToRecipients = new[] { "a@x.test" } } });
+        Assert.False(unpublished.Finished);
+        Assert.Equal(TimeSpan.FromSeconds(4), unpublished.RequeuedAfter);
     }
 
     [Fact]

@@ -78,6 +78,7 @@ public class TestWorker : INsqDlqPublisher
     public FakeHttp JsReport { get; } = new();
     public FakeHttp Files { get; } = new();
     public List<DeadLetterEnvelopeDto> DeadLetters { get; } = new();
+    public bool DlqUnreachable { get; set; }
     public IHost Host { get; }
 
     public TestWorker(params (string Key, string? Value)[] settings)
@@ -143,6 +144,8 @@ public class TestWorker : INsqDlqPublisher
 
     public Task PublishAsync(DeadLetterEnvelopeDto envelope, CancellationToken ct = default)
     {
+        if (DlqUnreachable)
+            throw new HttpRequestException("Connection refused");
         lock (DeadLetters)
             DeadLetters.Add(envelope);
         return Task.CompletedTask;
