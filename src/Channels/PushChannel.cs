@@ -228,7 +228,7 @@ public class PushChannel : IChannelSender
 
         var payload = new ApnsPayloadDto
         {
-            Node = new ApnsApsDto
+            Aps = new ApnsApsDto
             {
                 Alert = new ApnsAlertDto { Title = title, Body = body },
                 Sound = push.Sound,
@@ -241,7 +241,7 @@ public class PushChannel : IChannelSender
             // When an image URL is present, MutableContent is set to 1 and the URL is stored under
             // "imageUrl". Data entries are copied afterwards, so a Data key named "imageUrl"
             // overwrites it.
-            payload.Node.MutableContent = 1;
+            payload.Aps.MutableContent = 1;
             payload.CustomData["imageUrl"] = push.ImageUrl!;
         }
 

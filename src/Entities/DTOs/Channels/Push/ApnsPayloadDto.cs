@@ -10,7 +10,7 @@ namespace VelnoFen.Worker.Entities.DTOs.Channels.Push;
 public class ApnsPayloadDto
 {
     [JsonProperty("aps")]
-    public ApnsApsDto Node { get; set; } = new ApnsApsDto();
+    public ApnsApsDto Aps { get; set; } = new ApnsApsDto();
 
     [JsonExtensionData]
     public Dictionary<string, object> CustomData { get; set; } = new Dictionary<string, object>();
