@@ -131,12 +131,12 @@ namespace VelnoFen.Worker.Channels
                     var rawBody = await FileHandler.ReadFileAsync(template.LocalFilePath).ConfigureAwait(false);
                     emailBody = rawBody
                         ?? throw new PermanentDispatchException(
-                            $"EmailChannel: Unable to read the local file content for the template");
+                            "EmailChannel: Unable to read the local file content for the template");
                 }
                 else
                 {
                     throw new PermanentDispatchException(
-                        $"EmailChannel: Unable to find content for the template");
+                        "EmailChannel: Unable to find content for the template");
                 }
 
                 // Replace template variables in the email body
@@ -150,11 +150,11 @@ namespace VelnoFen.Worker.Channels
             // ResolveEmailProvider returns three nulls for any unrecognised provider name. This
             // check therefore rejects unknown providers as well as a missing Id setting.
             if (string.IsNullOrWhiteSpace(providerId))
-                throw new PermanentDispatchException($"EmailChannel: Unable to resolve the email provider");
+                throw new PermanentDispatchException("EmailChannel: Unable to resolve the email provider");
 
             // A known provider can still lack a configured sender email.
             if (string.IsNullOrWhiteSpace(providerEmail))
-                throw new PermanentDispatchException($"EmailChannel: Unable to retrieve the email sender address");
+                throw new PermanentDispatchException("EmailChannel: Unable to retrieve the email sender address");
 
             // Format sender name with email address
             var fromAddress = string.IsNullOrEmpty(providerSenderName)

@@ -34,7 +34,7 @@ public class PushChannel : IChannelSender
         NullValueHandling = NullValueHandling.Ignore
     };
 
-    private readonly Serilog.ILogger _logger;
+    private readonly ILogger _logger;
     private readonly HttpRequestHelper _httpRequestHelper;
     private readonly AlratecXOptionsDto _alratecX;
     /// <summary>
@@ -85,7 +85,7 @@ public class PushChannel : IChannelSender
         // A single headers dictionary is passed to every concurrent endpoint send.
         var headers = BuildHeaders();
 
-        _logger.Information($"PushChannel: Sending to endpoints - IN PROGRESS.");
+        _logger.Information("PushChannel: Sending to endpoints - IN PROGRESS.");
 
         // Fan out one Send per endpoint.
         IEnumerable<Task> tasks = message.Recipients.ToRecipients

@@ -106,7 +106,7 @@ public class NotificationDispatcher : INotificationDispatcher
                 if (string.IsNullOrWhiteSpace(template.Variables))
                     return template;
 
-                var templateVarCount = template.Variables.Split([',', ';']).ToList().Count;
+                var templateVarCount = template.Variables.Split([',', ';']).Length;
                 if (request.Variables != null && request.Variables.Count > 0 && request.Variables.Count == templateVarCount)
                     return template;
             }

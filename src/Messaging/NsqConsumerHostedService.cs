@@ -43,7 +43,7 @@ namespace VelnoFen.Worker.Messaging
                     _consumer.ConnectToNsqLookupd(new[] { addr });
                 }
 
-                _logger.Information($"Started the consumer service and handler for NSQ");
+                _logger.Information("Started the consumer service and handler for NSQ");
                 return Task.CompletedTask;
             }
             catch (Exception ex)
