@@ -76,18 +76,23 @@ namespace VelnoFen.Worker.Messaging
                     return;
                 }
 
-                // The delay is computed for the attempt that the requeue will produce, so a first
-                // failure asks for the delay of attempt 2.
-                var nextAttempt = message.Attempts + 1;
-                var delay = NsqEventRetryPolicy.ExponentialBackoff(
-                    nextAttempt,
-                    _options.Dlq.BaseBackoffSeconds,
-                    _options.Dlq.MaxBackoffSeconds
-                );
-
-                message.Requeue(delay);
+                RequeueWithBackoff(message);
                 _logger.Information($"Requeued message ID {message.Id}");
             }
+        }
+
+        private void RequeueWithBackoff(IMessage message)
+        {
+            // The delay is computed for the attempt that the requeue will produce, so a first
+            // failure asks for the delay of attempt 2.
+            var nextAttempt = message.Attempts + 1;
+            var delay = NsqEventRetryPolicy.ExponentialBackoff(
+                nextAttempt,
+                _options.Dlq.BaseBackoffSeconds,
+                _options.Dlq.MaxBackoffSeconds
+            );
+
+            message.Requeue(delay);
         }
 
         public void LogFailedMessage(IMessage message)
@@ -135,7 +140,7 @@ namespace VelnoFen.Worker.Messaging
             catch (Exception exc)
             {
                 _logger.Fatal(exc, $"Unexpected error occurred: {exc.Message}");
-                message.Requeue(NsqEventRetryPolicy.ExponentialBackoff(message.Attempts + 1, _options.Dlq.BaseBackoffSeconds, _options.Dlq.MaxBackoffSeconds));
+                RequeueWithBackoff(message);
             }
         }
     }
